@@ -167,8 +167,8 @@ public class MenuController : MonoBehaviour
 
     private void SetText(Transform textHolder, string textStr)
     {
-        // Every Text under the holder gets the same string.
-        foreach (Text textUI in textHolder.GetComponentsInChildren<Text>())
+        // Every Text under the holder gets the same string, also while its panel is hidden.
+        foreach (Text textUI in textHolder.GetComponentsInChildren<Text>(true))
         {
             textUI.text = textStr;
         }

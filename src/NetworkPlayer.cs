@@ -135,9 +135,6 @@ public class NetworkPlayer : NetworkBehaviour
 
             color.OnValueChanged += ColorChanged;
 
-            velocity.OnValueChanged += VelocityChanged;
-            animationClip.OnValueChanged += AnimationChanged;
-
             viewerRigidbody = GetComponent<Rigidbody>();
         }
         else
@@ -163,8 +160,8 @@ public class NetworkPlayer : NetworkBehaviour
 
         color.Settings.WritePermission = NetworkVariablePermission.ServerOnly;
 
-        // Pure clients end up with velocity and animation callbacks added twice; the owner checks
-        // in each only stop the owner.
+        // Velocity and animation callbacks are added on every side; the owner checks in each stop
+        // the owner's own changes.
         velocity.OnValueChanged += VelocityChanged;
         velocity.Settings.WritePermission = NetworkVariablePermission.OwnerOnly;
 

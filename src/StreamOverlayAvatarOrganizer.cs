@@ -210,9 +210,8 @@ public static class StreamOverlayAvatarOrganizer
         foreach (VRMNodeData item in vrmNodeData) {
             string basePath = item.basePath;
             string text = "";
-            // An entry with a null badge map matches on its base path alone; once matched, the
-            // default lookups below would index into that null map if pos or rot was saved as
-            // zero.
+            // An entry with a null badge map matches on its base path alone and gives no default
+            // pos or rot below.
             if (item.badgeMap != null) {
                 text = item.badgeMap[badgeType].path;
             }
@@ -234,10 +233,10 @@ public static class StreamOverlayAvatarOrganizer
         }
         // A zero vector counts as "not saved", so a badge deliberately placed at the node origin
         // is overwritten by the table default on every load.
-        if (holderPos.Equals(Vector3.zero) && vRMNodeData.HasValue) {
+        if (holderPos.Equals(Vector3.zero) && vRMNodeData.HasValue && vRMNodeData.Value.badgeMap != null) {
             holderPos = vRMNodeData.Value.badgeMap[badgeType].pos;
         }
-        if (holderRot.Equals(Vector3.zero) && vRMNodeData.HasValue) {
+        if (holderRot.Equals(Vector3.zero) && vRMNodeData.HasValue && vRMNodeData.Value.badgeMap != null) {
             holderRot = vRMNodeData.Value.badgeMap[badgeType].rot;
         }
         // A saved scale of exactly 1 is treated as unset and replaced by 0.05, so a badge holder

@@ -116,7 +116,7 @@ public class StreamOverlayCompanionController : MonoBehaviour
     Coroutine codeTimerCoroutine;
     Coroutine connectChatCoroutine;
     Coroutine waitForServerIPOrUseRelayCoroutine;
-    float waitForServerIPTime;
+    float waitForServerIPTime = 10.0f;
 
     float chatReconnectTime = 3.0f;
     float chatReconnectMaxAttempts = 3.0f;

@@ -14,6 +14,8 @@ public class TwitchChat : MonoBehaviour
 
     [SerializeField]
     private string channelName;
+    [SerializeField]
+    private string chatHost = "irc.chat.twitch.tv";
 
     private string chatUsername = "StreamOverlayCompanion";
 
@@ -83,10 +85,10 @@ public class TwitchChat : MonoBehaviour
         int attempt = 0;
         while (true)
         {
-            Debug.Log("TwitchChat Connect: Try to connect to irc.chat.twitch.tv 6667 (attempt " + (++attempt) + ")");
+            Debug.Log("TwitchChat Connect: Try to connect to " + chatHost + " 6667 (attempt " + (++attempt) + ")");
             try
             {
-                twitchTcpClient = new TcpClient("irc.chat.twitch.tv", 6667);
+                twitchTcpClient = new TcpClient(chatHost, 6667);
                 reader = new StreamReader(twitchTcpClient.GetStream());
                 writer = new StreamWriter(twitchTcpClient.GetStream());
 

@@ -1,0 +1,4 @@
+public static class AvatarType
+{
+    public const string VRM = "VRM";
+}
