@@ -36,6 +36,7 @@ namespace StandInServer
         readonly TcpListener chat, game, relay, model;
         readonly List<ChatClient> chatClients = new List<ChatClient>();
         readonly List<GameClient> gameClients = new List<GameClient>();
+        readonly List<byte[]> history = new List<byte[]>();
         readonly Dictionary<string, ulong> objectIds = new Dictionary<string, ulong>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<ulong, string> objectNames = new Dictionary<ulong, string>();
         readonly Dictionary<string, string[]> models = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
@@ -305,6 +306,7 @@ namespace StandInServer
                         c.Data = Encoding.ASCII.GetString(r.ReadBytes(frame.Length - 1));
                         gameClients.Add(c);
                         Write(c, Frame('A', w => w.Write(c.Id)));
+                        history.ForEach(f => Write(c, f));
                     }
                     Print("game: client " + c.Id + " approved, connection data '" + c.Data + "'");
                     break;
@@ -379,8 +381,10 @@ namespace StandInServer
             });
         }
 
+        // Every spawn and change is kept, so a client that joins later gets the objects as they are.
         void Broadcast(byte[] frame, GameClient except)
         {
+            history.Add(frame);
             gameClients.FindAll(c => c != except).ForEach(c => Write(c, frame));
         }
 
