@@ -200,10 +200,11 @@ namespace UnityEngine
             return false;
         }
 
-        // Gravity, velocity, and resting on the top of a box below with friction; no other collision.
+        // Gravity, velocity, and resting with friction on the top of a static box below; no other collision.
         internal static void Step(float dt)
         {
-            foreach (Rigidbody body in Host.objects.ToArray().SelectMany(o => o.GetComponents<Rigidbody>()))
+            Rigidbody[] bodies = Host.objects.ToArray().SelectMany(o => o.GetComponents<Rigidbody>()).ToArray();
+            foreach (Rigidbody body in bodies)
             {
                 if (!body || body.isKinematic || !body.gameObject.activeInHierarchy)
                 {
@@ -211,7 +212,7 @@ namespace UnityEngine
                 }
                 Transform t = body.transform;
                 BoxCollider[] own = body.GetComponentsInChildren<BoxCollider>().Where(b => b.enabled).ToArray();
-                Bounds(own, t.position, out Vector3 min0, out _);
+                Bounds(own, t.position, out Vector3 min0, out Vector3 max0);
                 if (body.useGravity)
                 {
                     body.velocity += gravity * dt;
@@ -219,11 +220,13 @@ namespace UnityEngine
                 t.position += body.velocity * dt;
                 Bounds(own, t.position, out Vector3 min, out Vector3 max);
                 float? ground = null;
-                foreach (BoxCollider box in Boxes().Where(b => !own.Contains(b) && !b.transform.IsChildOf(t)))
+                foreach (BoxCollider box in Boxes().Where(b => !bodies.Any(r => r && b.transform.IsChildOf(r.transform))))
                 {
                     box.WorldBox(out Vector3 bmin, out Vector3 bmax);
                     bool over = max.x >= bmin.x && min.x <= bmax.x && max.z >= bmin.z && min.z <= bmax.z;
-                    if (over && (bmin.y + bmax.y) / 2 <= min0.y && min.y < bmax.y && (ground == null || bmax.y > ground))
+                    // A box whose centre is below the body's holds it on its top, even where a new
+                    // collider of the body reaches into it.
+                    if (over && bmin.y + bmax.y <= min0.y + max0.y && min.y < bmax.y && (ground == null || bmax.y > ground))
                     {
                         ground = bmax.y;
                     }
