@@ -57,9 +57,19 @@ namespace MLAPI
             string address = RelayTransport.Enabled ? transport.RelayAddress : transport.ConnectAddress;
             int port = RelayTransport.Enabled ? transport.RelayPort : transport.ConnectPort;
             Debug.Log("StartClient: connecting to " + address + ":" + port);
-            tcp = new TcpClient(address, port);
             IsClient = true;
             ConcurrentQueue<byte[]> queue = inbox = new ConcurrentQueue<byte[]>();
+            try
+            {
+                tcp = new TcpClient(address, port);
+            }
+            catch (SocketException e)
+            {
+                // As the transport reports it: a refused connection ends in the disconnect callback.
+                Debug.Log("StartClient: " + e.Message);
+                queue.Enqueue(null);
+                return;
+            }
             NetworkStream stream = tcp.GetStream();
             new Thread(() => Read(stream, queue)) { IsBackground = true }.Start();
             SendFrame('C', w => w.Write(NetworkConfig.ConnectionData));
