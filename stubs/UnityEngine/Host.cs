@@ -220,7 +220,7 @@ namespace UnityEngine
 
         static GameObject Named(string name, bool inactiveToo)
         {
-            List<GameObject> live = objects.Where(o => inactiveToo || o.activeInHierarchy).ToList();
+            List<GameObject> live = objects.Where(o => inactiveToo || o.activeInHierarchy).OrderBy(o => o.activeInHierarchy ? 0 : 1).ToList();
             GameObject go = live.FirstOrDefault(o => o.name == name) ?? live.FirstOrDefault(o => (o.name ?? "").StartsWith(name, StringComparison.Ordinal));
             if (go is null)
             {
