@@ -701,7 +701,6 @@ public class StreamOverlayCompanionController : MonoBehaviour
         }
         if (www.result == UnityWebRequest.Result.Success)
         {
-            saved = true;
             string basePath = StreamOverlayDataOrganizer.GetAvatarModelBasePath();
             string savePath = null;
             // The avatar type becomes a folder under the model base path. It must be a single
@@ -724,6 +723,7 @@ public class StreamOverlayCompanionController : MonoBehaviour
             }
             if (savePath != null)
             {
+                saved = true;
                 // Add throws if this name is already registered.
                 avatarModelNamePathMap.Add(avatarType, savePath);
                 avatarModelNameTypeMap.Add(avatarType, modelType);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using MLAPI;
 using MLAPI.Transports.UNET;
 using StandInServer;
@@ -50,7 +51,10 @@ public abstract class SceneFixture : IDisposable
         NetworkManager.Singleton.GetComponent<UNetTransport>().RelayPort = Server.RelayPort;
     }
 
-    /// <summary>Runs frames until the condition holds; false after the given game seconds.</summary>
+    /// <summary>
+    /// Runs frames until the condition holds; false after the given game seconds. Real time passes
+    /// between the frames, for the servers' threads and the downloads.
+    /// </summary>
     protected static bool Until(Func<bool> condition, float seconds = 10)
     {
         for (int i = 0; i < seconds * 60; i++)
@@ -59,6 +63,7 @@ public abstract class SceneFixture : IDisposable
             {
                 return true;
             }
+            Thread.Sleep(5);
             Host.RunFrame();
         }
         return condition();
