@@ -103,21 +103,6 @@ namespace UnityEngine
     {
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public int[] triangles { get; set; } = new int[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
-
-        public void RecalculateNormals()
-        {
-            Vector3[] n = new Vector3[vertices.Length];
-            for (int i = 0; i + 2 < triangles.Length; i += 3)
-            {
-                int a = triangles[i], b = triangles[i + 1], c = triangles[i + 2];
-                Vector3 face = Vector3.Cross(vertices[b] - vertices[a], vertices[c] - vertices[a]);
-                n[a] += face;
-                n[b] += face;
-                n[c] += face;
-            }
-            normals = n.Select(v => v.normalized).ToArray();
-        }
     }
 
     public class MeshFilter : Component
