@@ -55,7 +55,6 @@ namespace MLAPI
     {
         public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
         public bool IsClient => NetworkManager.Singleton != null && NetworkManager.Singleton.IsClient;
-        public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public bool IsLocalPlayer => NetworkObject != null && NetworkObject.IsLocalPlayer;
         public NetworkObject NetworkObject => GetComponent<NetworkObject>();
     }

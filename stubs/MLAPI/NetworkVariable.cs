@@ -36,10 +36,6 @@ namespace MLAPI.NetworkVariable
         NetworkObject networkObject;
         string name;
 
-        public NetworkVariable()
-        {
-        }
-
         public NetworkVariable(T value)
         {
             this.value = value;

@@ -151,8 +151,6 @@ namespace UnityEngine
 
         static IEnumerable<BoxCollider> Boxes() => Host.objects.ToArray().SelectMany(o => o.GetComponents<BoxCollider>()).Where(b => b.Usable);
 
-        public static bool Raycast(Vector3 origin, Vector3 direction) => Raycast(origin, direction, float.PositiveInfinity);
-
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance)
         {
             Vector3 d = direction.normalized;

@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine: the frame loop, scenes, input and the typed-command host (no renderer, audio or editor is rebuilt).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -93,7 +92,7 @@ namespace UnityEngine
             }
             foreach (Coroutine c in coroutines.ToArray())
             {
-                if (!c.done && (c.wait != null ? c.wait() : frames >= c.frame && Time.time >= c.until - 1e-5f))
+                if (!c.done && frames >= c.frame && Time.time >= c.until - 1e-5f)
                 {
                     Step(c);
                 }
@@ -468,19 +467,6 @@ namespace UnityEngine
             object y = c.routine.Current;
             c.frame = frames + 1;
             c.until = y is WaitForSeconds w ? Time.time + w.seconds : 0;
-            c.wait = null;
-            if (y is IEnumerator nested)
-            {
-                y = c.owner.StartCoroutine(nested);
-            }
-            if (y is Coroutine inner)
-            {
-                c.wait = () => inner.done;
-            }
-            else if (y is AsyncOperation op)
-            {
-                c.wait = () => op.isDone;
-            }
         }
 
         internal static void DestroyNow(Object o)

@@ -246,7 +246,6 @@ namespace UnityEngine
         internal bool done;
         internal int frame;
         internal float until;
-        internal Func<bool> wait;
     }
 
     public sealed class WaitForSeconds : YieldInstruction

@@ -102,9 +102,7 @@ namespace UnityEngine
             }
         }
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
-        public static string ToJson(object obj, bool prettyPrint) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), new JsonSerializerOptions(options) { WriteIndented = prettyPrint });
+        public static string ToJson(object obj) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), options);
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
 
@@ -123,9 +121,6 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        internal Func<bool> done;
-
-        public bool isDone => done();
     }
 
     public static class GUIUtility
@@ -240,7 +235,6 @@ namespace UnityEngine.Networking
         internal byte[] bytes;
 
         public byte[] data => bytes;
-        public string text => bytes == null ? null : System.Text.Encoding.UTF8.GetString(bytes);
     }
 
     public class DownloadHandlerBuffer : DownloadHandler
@@ -271,14 +265,13 @@ namespace UnityEngine.Networking
 
         public string url { get; set; }
         public DownloadHandler downloadHandler { get; set; }
-        public long responseCode { get; private set; }
 
         public UnityWebRequest(string url) { this.url = url; }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             task = Task.Run(Fetch);
-            return new UnityWebRequestAsyncOperation { done = () => isDone };
+            return new UnityWebRequestAsyncOperation();
         }
 
         async Task Fetch()
@@ -286,7 +279,6 @@ namespace UnityEngine.Networking
             try
             {
                 using HttpResponseMessage response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
-                responseCode = (long)response.StatusCode;
                 total = response.Content.Headers.ContentLength ?? 0;
                 MemoryStream buffer = new MemoryStream();
                 using (Stream s = await response.Content.ReadAsStreamAsync())
@@ -305,7 +297,7 @@ namespace UnityEngine.Networking
                 }
                 if (!response.IsSuccessStatusCode)
                 {
-                    failure = "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase;
+                    failure = "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase;
                     outcome = Result.ProtocolError;
                     return;
                 }
@@ -318,7 +310,7 @@ namespace UnityEngine.Networking
             }
         }
 
-        public bool isDone => task != null && task.IsCompleted;
+        bool isDone => task != null && task.IsCompleted;
         public Result result => isDone ? outcome : Result.InProgress;
         public string error => isDone ? failure : null;
         public float downloadProgress => isDone ? 1 : total > 0 ? (float)received / total : 0;
