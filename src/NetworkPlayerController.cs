@@ -249,6 +249,7 @@ public class NetworkPlayerController : MonoBehaviour
         }
         yield return 0;
         networkPlayer.TransformNetworkVariablesToData();
+        UpdateNamePosition();
     }
 
     public void SetColor(Color color){

@@ -850,6 +850,7 @@ public class StreamOverlayCompanionController : MonoBehaviour
         foreach (string avatarModelName in avatarModelNames)
         {
             avatarModelNamePathMap.Remove(avatarModelName);
+            allAvatarTypes.Remove(avatarModelName);
             if (avatarPrefabMap.ContainsKey(avatarModelName))
             {
                 avatarPrefabMap.Remove(avatarModelName);

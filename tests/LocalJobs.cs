@@ -52,6 +52,7 @@ public class LocalJobs : SceneFixture
         Run("click MenuButton", "click ClearAvatarCacheButton");
         Assert.False(Directory.Exists(obj) || Directory.Exists(vrm));
         Assert.Empty(Controller.avatarModelNamePathMap);
+        Assert.Empty(Field<List<string>>(Controller, "allAvatarTypes").Intersect(new[] { "Cat", "Robo" }));
         Button clear = Find("ClearAvatarCacheButton").GetComponent<Button>();
         Run("wait 29.9");
         Assert.False(clear.interactable);
@@ -103,10 +104,13 @@ public class LocalJobs : SceneFixture
         Assert.Null(Find("LoginPanel"));
         Material shield = Find("ShieldRight").GetComponent<Renderer>().material;
         float far = shield.GetFloat("_Dissolve");
-        Run("key RightArrow 1", "wait 1");
-        Assert.InRange(player.transform.position.x, 1f, 3.5f);
-        Assert.InRange(player.transform.position.y, -0.05f, 0.05f);
+        // Sliding on after the key is let go, the player stops at the right shield's face.
+        Run("key RightArrow 0.5", "wait 1");
+        Assert.InRange(player.transform.position.x, 2.5f, 3.0001f);
+        Assert.InRange(player.transform.position.y, -0.0001f, 0.0001f);
         Assert.InRange(shield.GetFloat("_Dissolve"), 0.35f, far - 1);
+        Run("key Space", "wait 2");
+        Assert.InRange(player.transform.position.y, -0.0001f, 0.0001f);
         Run("click SandboxButton");
         Assert.Null(Find("TestPlayer"));
         Assert.Equal(Color.white, sandboxText.color);

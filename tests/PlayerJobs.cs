@@ -118,6 +118,7 @@ public class PlayerJobs : SceneFixture
         layout.swingData = new StreamOverlayAvatarModelData.AvatarTranslationData(10, 0, 1, 0);
         layout.isFloating = true;
         layout.floatData = new StreamOverlayAvatarModelData.AvatarTranslationData(0, 0.1f, 0, 1);
+        layout.namePos = new Vector3(0, 2.5f, 0);
         Server.Execute("model CAT obj " + ObjZip("CAT", layout));
         string spine = "Armature/Hips/lower_spine/upper_spine/";
         Server.Execute("model ROBO VRM " + VrmZip("ROBO", spine + "BreastUpper2_R", spine + "BreastUpper2_L", spine + "Neck/Head"));
@@ -143,6 +144,10 @@ public class PlayerJobs : SceneFixture
         Assert.Equal(layout.followerBadgePos, cat.GetFollowerBadgeHolder().localPosition);
         Assert.NotNull(model.GetComponent<AvatarTail>());
         Assert.NotNull(model.GetComponent<AvatarFloat>());
+        // The resting player's name tag moves to the new avatar's name holder.
+        Run("wait 0.1");
+        RectTransform tag = Field<RectTransform>(Find("carol").GetComponent<NetworkPlayerController>(), "nameContainer");
+        Assert.Equal(Camera.main.WorldToScreenPoint(cat.GetMenuPosition()).y - 540, tag.localPosition.y, 1);
 
         AvatarInterface robo = Avatar("rob").GetComponent<AvatarVRMController>();
         Assert.Equal("BreastUpper2_R", robo.GetFollowerBadgeHolder().parent.name);

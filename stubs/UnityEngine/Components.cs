@@ -183,7 +183,9 @@ namespace UnityEngine
             return false;
         }
 
-        // Gravity, velocity, and resting with friction on the top of a static box below; no other collision.
+        // Gravity, velocity, and contact with static boxes: a body coming from above rests on a box's top
+        // with friction, one coming from a side stops at that face, and one already inside (a collider that
+        // was just added) is pushed out the shortest way.
         internal static void Step(float dt)
         {
             Rigidbody[] bodies = Host.objects.ToArray().SelectMany(o => o.GetComponents<Rigidbody>()).ToArray();
@@ -201,22 +203,35 @@ namespace UnityEngine
                     body.velocity += gravity * dt;
                 }
                 t.position += body.velocity * dt;
-                Bounds(own, t.position, out Vector3 min, out Vector3 max);
-                float? ground = null;
+                bool grounded = false;
                 foreach (BoxCollider box in Boxes().Where(b => !bodies.Any(r => r && b.transform.IsChildOf(r.transform))))
                 {
+                    Bounds(own, t.position, out Vector3 min, out Vector3 max);
                     box.WorldBox(out Vector3 bmin, out Vector3 bmax);
-                    bool over = max.x >= bmin.x && min.x <= bmax.x && max.z >= bmin.z && min.z <= bmax.z;
-                    // A box whose centre is below the body's holds it on its top, even where a new
-                    // collider of the body reaches into it.
-                    if (over && bmin.y + bmax.y <= min0.y + max0.y && min.y < bmax.y && (ground == null || bmax.y > ground))
+                    // How far the body must move along -x, +x, -y, +y, -z, +z to leave the box.
+                    float[] push = { bmin.x - max.x, bmax.x - min.x, bmin.y - max.y, bmax.y - min.y, bmin.z - max.z, bmax.z - min.z };
+                    if (push[0] >= 0 || push[1] <= 0 || push[2] >= 0 || push[3] <= 0 || push[4] >= 0 || push[5] <= 0)
                     {
-                        ground = bmax.y;
+                        continue;
                     }
+                    const float eps = 1e-4f;
+                    int side = min0.y >= bmax.y - eps ? 3 : max0.x <= bmin.x + eps ? 0 : min0.x >= bmax.x - eps ? 1 : max0.z <= bmin.z + eps ? 4 : min0.z >= bmax.z - eps ? 5 : -1;
+                    if (side < 0)
+                    {
+                        side = Enumerable.Range(0, 6).OrderBy(i => Mathf.Abs(push[i])).First();
+                    }
+                    Vector3 normal = side < 2 ? Vector3.right : side < 4 ? Vector3.up : Vector3.forward;
+                    Vector3 along = Vector3.Scale(body.velocity, normal);
+                    t.position += normal * push[side];
+                    // The velocity into the face stops.
+                    if ((along.x + along.y + along.z) * push[side] < 0)
+                    {
+                        body.velocity -= along;
+                    }
+                    grounded |= side == 3;
                 }
-                if (ground.HasValue)
+                if (grounded)
                 {
-                    t.position += Vector3.up * (ground.Value - min.y);
                     // Resting contact has the default friction (0.6), which slows a sliding body.
                     Vector3 slide = new Vector3(body.velocity.x, 0, body.velocity.z);
                     body.velocity = slide * Mathf.Max(0, 1 - 0.6f * -gravity.y * dt / Mathf.Max(slide.magnitude, 1e-6f));

@@ -182,8 +182,9 @@ namespace UnityEngine
                         Swipe(new Vector2(Number(args[0]), Number(arg1)));
                         break;
                     case "screen":
-                        Screen.width = int.Parse(args[0]);
+                        int width = int.Parse(args[0]);
                         Screen.height = int.Parse(arg1);
+                        Screen.width = width;
                         break;
                     case "wait":
                         Wait(Number(rest));
