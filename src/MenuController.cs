@@ -70,6 +70,7 @@ public class MenuController : MonoBehaviour
         if (!menuPanel.activeSelf)
         {
             settingsPanel.SetActive(false);
+            controller.FpsController.Unregister(OnFpsChanged);
             infoPanel.SetActive(false);
         }
     }
@@ -133,6 +134,7 @@ public class MenuController : MonoBehaviour
         if (infoPanel.activeSelf)
         {
             settingsPanel.SetActive(false);
+            controller.FpsController.Unregister(OnFpsChanged);
         }
     }
 

@@ -32,8 +32,8 @@ public class NetworkPlayer : NetworkBehaviour
 
     public void SetVariables()
     {
-        // Collider data is only sent by the owner; scale is always sent when an avatar is set.
-        if (boxCollider != null && networkObject.IsOwner)
+        // Collider data is only sent by the server; scale is always sent when an avatar is set.
+        if (boxCollider != null && IsServer)
         {
             colliderCenter.Value = boxCollider.center;
             colliderSize.Value = boxCollider.size;
@@ -218,11 +218,11 @@ public class NetworkPlayer : NetworkBehaviour
     }
 
     /// <summary>
-    /// Owner-only setters return quietly elsewhere, since the server holds write permission.
+    /// The look setters return quietly off the server, which alone holds write permission.
     /// </summary>
     public void SetName(string displayName)
     {
-        if (!networkObject.IsOwner)
+        if (!IsServer)
         {
             return;
         }
@@ -232,7 +232,7 @@ public class NetworkPlayer : NetworkBehaviour
 
     public void SetAvatar(string avatarType)
     {
-        if (!networkObject.IsOwner)
+        if (!IsServer)
         {
             return;
         }
@@ -247,7 +247,7 @@ public class NetworkPlayer : NetworkBehaviour
 
     public void SetColor(Color color)
     {
-        if (!networkObject.IsOwner)
+        if (!IsServer)
         {
             return;
         }

@@ -97,7 +97,6 @@ public class NetworkPlayerController : MonoBehaviour
     public void SetAvatar(string avatarType)
     {
         GameObject avatarPrefab = null;
-        SetAnimator(null);
 
         if("_DUMMY".Equals(avatarType))
         {
@@ -135,6 +134,7 @@ public class NetworkPlayerController : MonoBehaviour
             return;
         }
 
+        SetAnimator(null);
         networkPlayer.SetActualAvatar(avatarType);
 
         Debug.Log("NetworkPlayerController: SetAvatar: " + avatarType + " for " + name);

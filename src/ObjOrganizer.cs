@@ -158,7 +158,7 @@ public class ObjOrganizer : MonoBehaviour
 
     /// <summary>
     /// Saves the zip to basePath/obj/modelName, unzips it there and deletes it, as VRMOrganizer
-    /// does; returns the model folder, or null.
+    /// does; returns the model folder, or null, also when the zip could not be extracted.
     /// </summary>
     public string SaveModelFromZip(string basePath, string modelName, byte[] data)
     {
@@ -177,9 +177,9 @@ public class ObjOrganizer : MonoBehaviour
         try
         {
             File.WriteAllBytes(zipPath, data);
-            ZipOrganizer.UnzipFile(zipPath, modelPath + Path.DirectorySeparatorChar);
+            bool unzipped = ZipOrganizer.UnzipFile(zipPath, modelPath + Path.DirectorySeparatorChar);
             File.Delete(zipPath);
-            return modelPath;
+            return unzipped ? modelPath : null;
         }
         catch (IOException e)
         {

@@ -444,7 +444,7 @@ public class StreamOverlayCompanionController : MonoBehaviour
             }
             waitForServerIPOrUseRelayCoroutine = StartCoroutine(WaitForServerIPOrUseRelayCoroutine());
         }
-        else if ('&'.Equals(message[0]) && !"".Equals(ownViewerName))
+        else if (message.Length > 1 && '&'.Equals(message[0]) && !"".Equals(ownViewerName))
         {
             Toaster.Toast("Received connection data for Stream Overlay server.");
             message = message.Substring(1);
@@ -524,6 +524,7 @@ public class StreamOverlayCompanionController : MonoBehaviour
         try
         {
             NetworkManager.Singleton.StartClient();
+            CustomMessagingManager.OnUnnamedMessage -= OnUnnamedMessage;
             CustomMessagingManager.OnUnnamedMessage += OnUnnamedMessage;
             CustomMessagingManager.RegisterNamedMessageHandler("avatarResponse", OnAvatarResponse);
             menuController.ShowDisconnectButton(true);
@@ -744,6 +745,11 @@ public class StreamOverlayCompanionController : MonoBehaviour
         if (saved)
         {
             OnNewAvatarModelSaved(avatarType);
+        }
+        else
+        {
+            // The next viewer with this type asks the server again.
+            avatarTypesViewersWaitingFor.Remove(avatarType);
         }
         avatarFetchings.Remove(avatarType);
     }

@@ -130,11 +130,12 @@ public class Toast : MonoBehaviour, IPointerDownHandler
         image.sprite = null;
         if(sprite != null)
         {
+            // Only a sprite loaded from Resources is unloaded; the prefab's or a caller's stays.
             if(spritePath != null)
             {
                 Debug.Log("Toast unloadSprite: " + spritePath);
+                Resources.UnloadAsset(sprite);
             }
-            Resources.UnloadAsset(sprite);
             sprite = null;
         }
     }

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Net.Sockets;
 using System.IO;
+using System.Threading.Tasks;
 using UnityEngine;
 
 /// <summary>
@@ -26,6 +27,8 @@ public class TwitchChat : MonoBehaviour
     private TcpClient twitchTcpClient;
     private StreamReader reader;
     private StreamWriter writer;
+    private Task<string> nextLine;
+    private Coroutine connectCoroutine;
 
     private OnChatConnectedDelegate onChatConnected;
     private OnMessageReceivedDelegate onMessageReceivedDelegate;
@@ -58,8 +61,13 @@ public class TwitchChat : MonoBehaviour
         this.onChatConnected = onChatConnected;
         this.onMessageReceivedDelegate = onMessageReceivedDelegate;
 
-        // The connection runs as a coroutine so retries can wait without blocking the frame.
-        StartCoroutine(ConnectCoroutine());
+        // The connection runs as a coroutine so retries can wait without blocking the frame. An
+        // earlier one still retrying is stopped, so only this one connects.
+        if (connectCoroutine != null)
+        {
+            StopCoroutine(connectCoroutine);
+        }
+        connectCoroutine = StartCoroutine(ConnectCoroutine());
     }
 
     /// <summary>
@@ -67,6 +75,10 @@ public class TwitchChat : MonoBehaviour
     /// </summary>
     public void StopChat()
     {
+        if (connectCoroutine != null)
+        {
+            StopCoroutine(connectCoroutine);
+        }
         Disconnect();
 
         onChatConnected = null;
@@ -138,6 +150,7 @@ public class TwitchChat : MonoBehaviour
         {
             reader.Close();
             reader = null;
+            nextLine = null;
         }
 
         if (writer != null)
@@ -177,11 +190,17 @@ public class TwitchChat : MonoBehaviour
     /// </summary>
     private void ReadChat()
     {
-        // Checking Available keeps ReadLine from waiting on the main thread. Only one line is read
+        // The line is read in the background, so the main thread never waits, and lines the reader
+        // has already buffered are taken without new data on the socket. Only one line is handled
         // per frame, so a burst is drained over several frames.
-        if (twitchTcpClient.Available > 0)
+        if (nextLine == null)
         {
-            string message = reader.ReadLine();
+            nextLine = reader.ReadLineAsync();
+        }
+        if (nextLine.IsCompleted && nextLine.Result != null)
+        {
+            string message = nextLine.Result;
+            nextLine = null;
             Debug.Log(message);
             // Lines are matched as plain text.
             if (message.Equals("PING :tmi.twitch.tv"))

@@ -130,15 +130,15 @@ public class VRMOrganizer : MonoBehaviour
         }
         string parentPath = basePath;
         // The zip is written into the model folder, extracted there and deleted. The folder path
-        // returned is what GetModel expects.
+        // returned is what GetModel expects; a zip that could not be extracted gives null.
         basePath += Path.DirectorySeparatorChar + modelName + ".zip";
         Debug.Log("SaveModel to " + basePath);
         try
         {
             File.WriteAllBytes(basePath, data);
-            ZipOrganizer.UnzipFile(basePath, parentPath + Path.DirectorySeparatorChar);
+            bool unzipped = ZipOrganizer.UnzipFile(basePath, parentPath + Path.DirectorySeparatorChar);
             File.Delete(basePath);
-            return parentPath;
+            return unzipped ? parentPath : null;
         }
         catch (IOException e)
         {

@@ -7,13 +7,13 @@ using ICSharpCode.SharpZipLib.Zip;
 public class ZipOrganizer : MonoBehaviour
 {
     /// <summary>
-    /// Returns quietly on a missing file; open failures and extraction errors are logged, not
-    /// thrown.
+    /// Returns false on a missing file; open failures and extraction errors are logged, not
+    /// thrown, and give false too.
     /// </summary>
-    public static void UnzipFile(string zipPath, string targetFolderPath)
+    public static bool UnzipFile(string zipPath, string targetFolderPath)
     {
         if (!File.Exists(zipPath))
-            return;
+            return false;
         FileStream fileStreamIn = null;
         try { fileStreamIn = new FileStream(
                 zipPath,
@@ -24,7 +24,7 @@ public class ZipOrganizer : MonoBehaviour
             Debug.LogError("UnzipFile: file open exception: " + zipPath);
         }
         if (fileStreamIn == null)
-            return;
+            return false;
         try
         {
             ZipFile zipFile = new ZipFile(fileStreamIn);
@@ -39,6 +39,7 @@ public class ZipOrganizer : MonoBehaviour
                 zipFile.IsStreamOwner = false;
                 zipFile.Close();
                 fileStreamIn.Close();
+                return false;
             }
             else
             {
@@ -69,8 +70,8 @@ public class ZipOrganizer : MonoBehaviour
                         byte[] buffer = new byte[4096];
                         Stream zipStream = zipFile.GetInputStream(entry);
                         string targetFullFileName = entryTargetPath;
-                        // Parent folders must already exist, through an earlier directory entry,
-                        // or File.Create throws and ends the unpacking.
+                        // Archives need not list the folders of their entries.
+                        Directory.CreateDirectory(Path.GetDirectoryName(targetFullFileName));
                         using (FileStream targetFileStream = File.Create(targetFullFileName))
                         {
                             StreamUtils.Copy(zipStream,
@@ -84,6 +85,7 @@ public class ZipOrganizer : MonoBehaviour
                 zipFile.IsStreamOwner = false;
                 zipFile.Close();
                 fileStreamIn.Close();
+                return true;
             }
         }
         catch (Exception ex)
@@ -92,6 +94,11 @@ public class ZipOrganizer : MonoBehaviour
                             + zipPath +
                             "\n" + ex);
         }
+        finally
+        {
+            fileStreamIn.Close();
+        }
+        return false;
     }
 
     private static string ResolveEntryPath(string targetFolderPath, string entryFileName)

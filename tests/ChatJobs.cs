@@ -147,10 +147,10 @@ public class ChatJobs : SceneFixture
         bool joined = false;
         chat.StartChat("streamer", "", () => joined = true, (viewer, message) => received.Add(viewer + "|" + message));
         Assert.True(Until(() => joined));
+        // Two lines in one burst: the second one is read from the reader's buffer, with no new data.
         Server.Execute("ping");
-        Assert.True(Until(() => ServerLog.Has("chat< PONG :tmi.twitch.tv")));
         Server.Execute("say bob see: this");
-        Assert.True(Until(() => received.Count == 1));
+        Assert.True(Until(() => ServerLog.Has("chat< PONG :tmi.twitch.tv") && received.Count == 1));
         Assert.Equal("bob|see: this", received[0]);
         chat.SendChatMessage("hello");
         Assert.True(Until(() => ServerLog.Has("chat< :StreamOverlayCompanion!StreamOverlayCompanion@StreamOverlayCompanion.tmi.twitch.tv PRIVMSG #streamer :hello")));

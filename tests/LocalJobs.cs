@@ -310,12 +310,12 @@ public class LocalJobs : SceneFixture
     }
 
     [Fact]
-    public void ZipEntriesAndModelNamesOutsideTheModelFolderAreRefused()
+    public void ZipUnpacksNestedEntriesAndRefusesBrokenArchivesAndPathsOutsideTheModelFolder()
     {
         MemoryStream zip = new MemoryStream();
         using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
         {
-            foreach (string name in new[] { "cat.obj", "../evil.txt" })
+            foreach (string name in new[] { "parts/fur.txt", "cat.obj", "../evil.txt" })
             {
                 using (StreamWriter writer = new StreamWriter(archive.CreateEntry(name).Open()))
                 {
@@ -326,6 +326,8 @@ public class LocalJobs : SceneFixture
         ObjOrganizer obj = Controller.GetComponent<ObjOrganizer>();
         string path = obj.SaveModelFromZip(Models, "Cat", zip.ToArray());
         Assert.True(File.Exists(Path.Combine(path, "cat.obj")));
+        Assert.True(File.Exists(Path.Combine(path, "parts", "fur.txt")));
+        Assert.Null(obj.SaveModelFromZip(Models, "Broken", Encoding.ASCII.GetBytes("PK not a zip")));
         Assert.False(File.Exists(Path.Combine(Models, "obj", "evil.txt")));
         Assert.Null(obj.SaveModelFromZip(Models, "../x", zip.ToArray()));
         Assert.Null(Controller.GetComponent<VRMOrganizer>().SaveModelFromZip(Models, "../x", zip.ToArray()));

@@ -253,6 +253,9 @@ public class PlayerJobs : SceneFixture
         Assert.Equal("DummyAvatar", AvatarName("ann"));
         Assert.Equal("DummyAvatar", AvatarName("ben"));
         Assert.Equal("DummyAvatar", AvatarName("cid"));
+        // A failed download leaves no waiting list behind, so the next viewer asks again.
+        Server.Execute("viewer dan GONE");
+        Assert.True(Until(() => Regex.Matches(ServerLog.ToString(), "sends requestAvatar 'GONE'").Count == 2));
         // A failed save must not be handled as a saved model (it re-requested while iterating the waiting viewers).
         Assert.False(Log.Has("Exception"));
     }
