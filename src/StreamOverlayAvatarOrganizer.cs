@@ -22,7 +22,7 @@ public static class StreamOverlayAvatarOrganizer
     {
         vrmDefaultPos = new Vector3(0f, -1.566f, 0.12f);
         vrmDefaultRot = new Vector3(0f, -180f, 0f);
-        List<VRMNodeData> list = new List<VRMNodeData> {
+        vrmNodeData = new List<VRMNodeData> {
             new VRMNodeData("Root/J_Bip_C_Hips/J_Bip_C_Spine/J_Bip_C_Chest/J_Bip_C_UpperChest/", new Dictionary<StreamOverlayBadgeType, VRMNodeData.BadgeData> {
                 {
                     StreamOverlayBadgeType.FOLLOW,
@@ -95,7 +95,6 @@ public static class StreamOverlayAvatarOrganizer
                 }
             })
         };
-        vrmNodeData = list;
         neckPaths = new List<string> { "Root/J_Bip_C_Hips/J_Bip_C_Spine/J_Bip_C_Chest/J_Bip_C_UpperChest/J_Bip_C_Neck", "Armature/Hips/Spine/Chest/Neck", "pm0249_00/Origin/Waist/Spine1/Spine2/Neck1/Neck2", "Armature/Hips/lower_spine/upper_spine/Neck", "Albedo/Perut/dada/Leher", "rig/Root/Bone e382bbe383b3e382bfe383bc2/Bone e382b0e383abe383bce38396/Bone e382b0e383abe383bce383962/Torso/Neck", "363.!Root/13.joint_HipMaster/11.joint_Torso/12.joint_Torso2/14.joint_Neck" };
         vrmDefaultHolderScale = 0.05f;
         vrmDefaultSpeachBubblePos = new Vector3(0f, -0.365f, -0.027f);
@@ -109,51 +108,51 @@ public static class StreamOverlayAvatarOrganizer
         }
         // The first child of the avatar is taken as the model root; every path below is resolved
         // relative to it.
-        Transform child = avatar.transform.GetChild(0);
-        child.localPosition = avatarModelData.pos;
-        child.localEulerAngles = avatarModelData.rot;
+        Transform modelRoot = avatar.transform.GetChild(0);
+        modelRoot.localPosition = avatarModelData.pos;
+        modelRoot.localEulerAngles = avatarModelData.rot;
         if (avatarModelData.nodes != null) {
             foreach (StreamOverlayAvatarModelData.NodeData node in avatarModelData.nodes) {
                 // Nodes must be restored parents-first: IterateNodes saves them depth-first, so
                 // each parent path already exists when its children are rebuilt. An unresolved
                 // parent path falls back to the model root.
-                Transform transform = new GameObject(node.name).transform;
+                Transform nodeTransform = new GameObject(node.name).transform;
                 if ("".Equals(node.parent) || node.parent == null) {
-                    transform.SetParent(child);
+                    nodeTransform.SetParent(modelRoot);
                 }
                 else {
-                    Transform transform2 = child.Find(node.parent);
-                    transform.SetParent((!transform2) ? child : transform2);
+                    Transform parent = modelRoot.Find(node.parent);
+                    nodeTransform.SetParent((!parent) ? modelRoot : parent);
                 }
-                transform.localPosition = node.pos;
+                nodeTransform.localPosition = node.pos;
                 // Reparents existing children by direct name under the model root only, so after
                 // the first level has moved, deeper names are found only if they still sit at the
                 // root. childNames must be non-null here.
                 foreach (string childName in node.childNames) {
-                    Transform transform3 = child.Find(childName);
-                    if (transform3 != null) {
-                        transform3.SetParent(transform);
+                    Transform existingChild = modelRoot.Find(childName);
+                    if (existingChild != null) {
+                        existingChild.SetParent(nodeTransform);
                     }
                 }
                 if (node.isSwinging && node.swingData != null) {
-                    AddSwing(node.swingData, transform);
+                    AddSwing(node.swingData, nodeTransform);
                 }
                 if (node.hasNeck && node.neckData != null) {
-                    AddNeck(avatar, node.neckData, transform);
+                    AddNeck(avatar, node.neckData, nodeTransform);
                 }
                 if (node.hasEar && node.earData != null) {
-                    AddEar(node.earData, transform);
+                    AddEar(node.earData, nodeTransform);
                 }
             }
         }
         if (avatarModelData.isSwinging && avatarModelData.swingData != null) {
-            AddSwing(avatarModelData.swingData, child);
+            AddSwing(avatarModelData.swingData, modelRoot);
         }
         if (avatarModelData.hasNeck && avatarModelData.neckData != null) {
-            AddNeck(avatar, avatarModelData.neckData, child);
+            AddNeck(avatar, avatarModelData.neckData, modelRoot);
         }
         if (avatarModelData.isFloating && avatarModelData.floatData != null) {
-            AddFloating(avatarModelData.floatData, child);
+            AddFloating(avatarModelData.floatData, modelRoot);
         }
         avatar.defaultScale = avatarModelData.scale;
         // The 1.25 factor must match the division in GetAvatarModelData, or the scale drifts on
@@ -163,26 +162,26 @@ public static class StreamOverlayAvatarOrganizer
             // Zero means unset, so a model saved exactly at the origin with no rotation is moved
             // to the VRM default on reload.
             if (avatarModelData.pos.Equals(Vector3.zero)) {
-                child.localPosition = vrmDefaultPos;
+                modelRoot.localPosition = vrmDefaultPos;
             }
             if (avatarModelData.rot.Equals(Vector3.zero)) {
-                child.localEulerAngles = vrmDefaultRot;
+                modelRoot.localEulerAngles = vrmDefaultRot;
             }
-            SetHolderForVRM(avatar, child, avatarModelData.followerBadgePos, avatarModelData.followerBadgeRot, avatarModelData.followerBadgeScale, StreamOverlayBadgeType.FOLLOW);
-            SetHolderForVRM(avatar, child, avatarModelData.subscriberBadgePos, avatarModelData.subscriberBadgeRot, avatarModelData.subscriberBadgeScale, StreamOverlayBadgeType.SUBSCRIBER);
-            SetHolderForVRM(avatar, child, avatarModelData.bitBadgePos, avatarModelData.bitBadgeRot, avatarModelData.bitBadgeScale, StreamOverlayBadgeType.BITS);
+            SetHolderForVRM(avatar, modelRoot, avatarModelData.followerBadgePos, avatarModelData.followerBadgeRot, avatarModelData.followerBadgeScale, StreamOverlayBadgeType.FOLLOW);
+            SetHolderForVRM(avatar, modelRoot, avatarModelData.subscriberBadgePos, avatarModelData.subscriberBadgeRot, avatarModelData.subscriberBadgeScale, StreamOverlayBadgeType.SUBSCRIBER);
+            SetHolderForVRM(avatar, modelRoot, avatarModelData.bitBadgePos, avatarModelData.bitBadgeRot, avatarModelData.bitBadgeScale, StreamOverlayBadgeType.BITS);
             // Speech bubble and effect spawn are parented to the avatar itself, not the model, so
             // they ignore the model's position and rotation offsets.
-            Vector3 position = avatarModelData.speachPos.Equals(Vector3.zero) ? vrmDefaultSpeachBubblePos : avatarModelData.speachPos;
-            avatar.SetSpeachBubbleHolder(CreateHolder(avatar.transform, "SpeachBubbleHolder", position));
-            Vector3 position2 = avatarModelData.pooPos.Equals(Vector3.zero) ? vrmDefaultPooPos : avatarModelData.pooPos;
-            avatar.SetPooSpawnHolder(CreateHolder(avatar.transform, "PooSpawn", position2));
-            SetNeckForVRM(avatar, child);
+            Vector3 speachBubblePos = avatarModelData.speachPos.Equals(Vector3.zero) ? vrmDefaultSpeachBubblePos : avatarModelData.speachPos;
+            avatar.SetSpeachBubbleHolder(CreateHolder(avatar.transform, "SpeachBubbleHolder", speachBubblePos));
+            Vector3 pooSpawnPos = avatarModelData.pooPos.Equals(Vector3.zero) ? vrmDefaultPooPos : avatarModelData.pooPos;
+            avatar.SetPooSpawnHolder(CreateHolder(avatar.transform, "PooSpawn", pooSpawnPos));
+            SetNeckForVRM(avatar, modelRoot);
         }
         else {
-            avatar.SetFollowerBadgeHolder(CreateHolder(child, "FollowerBadgeHolder", avatarModelData.followerBadgePos, avatarModelData.followerBadgeRot, avatarModelData.followerBadgeScale));
-            avatar.SetSubscriberBadgeHolder(CreateHolder(child, "SubscriberBadgeHolder", avatarModelData.subscriberBadgePos, avatarModelData.subscriberBadgeRot, avatarModelData.subscriberBadgeScale));
-            avatar.SetBitBadgeHolder(CreateHolder(child, "BitBadgeHolder", avatarModelData.bitBadgePos, avatarModelData.bitBadgeRot, avatarModelData.bitBadgeScale));
+            avatar.SetFollowerBadgeHolder(CreateHolder(modelRoot, "FollowerBadgeHolder", avatarModelData.followerBadgePos, avatarModelData.followerBadgeRot, avatarModelData.followerBadgeScale));
+            avatar.SetSubscriberBadgeHolder(CreateHolder(modelRoot, "SubscriberBadgeHolder", avatarModelData.subscriberBadgePos, avatarModelData.subscriberBadgeRot, avatarModelData.subscriberBadgeScale));
+            avatar.SetBitBadgeHolder(CreateHolder(modelRoot, "BitBadgeHolder", avatarModelData.bitBadgePos, avatarModelData.bitBadgeRot, avatarModelData.bitBadgeScale));
             avatar.SetSpeachBubbleHolder(CreateHolder(avatar.transform, "SpeachBubbleHolder", avatarModelData.speachPos));
             avatar.SetPooSpawnHolder(CreateHolder(avatar.transform, "PooSpawn", avatarModelData.pooPos));
         }
@@ -190,9 +189,9 @@ public static class StreamOverlayAvatarOrganizer
         // The box collider replaces a mesh collider. With useBoxCol false, any existing collider
         // is left as it is.
         if (avatarModelData.useBoxCol) {
-            MeshCollider component = avatar.gameObject.GetComponent<MeshCollider>();
-            if (component != null) {
-                UnityEngine.Object.Destroy(component);
+            MeshCollider meshCollider = avatar.gameObject.GetComponent<MeshCollider>();
+            if (meshCollider != null) {
+                UnityEngine.Object.Destroy(meshCollider);
             }
             BoxCollider boxCollider = avatar.gameObject.AddComponent(typeof(BoxCollider)) as BoxCollider;
             boxCollider.center = avatarModelData.boxColPos;
@@ -201,82 +200,82 @@ public static class StreamOverlayAvatarOrganizer
         avatar.zipURL = avatarModelData.zipURL;
     }
 
-    private static void SetHolderForVRM(AvatarInterface avatar, Transform transform, Vector3 holderPos, Vector3 holderRot, float holderScale, StreamOverlayBadgeType badgeType)
+    private static void SetHolderForVRM(AvatarInterface avatar, Transform modelRoot, Vector3 holderPos, Vector3 holderRot, float holderScale, StreamOverlayBadgeType badgeType)
     {
-        Transform transform2 = null;
-        VRMNodeData? vRMNodeData = null;
+        Transform holderParent = null;
+        VRMNodeData? matchedNodeData = null;
         // Entries are tried in list order and the first whose base path resolves wins, so a rig
         // matching two entries always gets the earlier one's badge offsets.
         foreach (VRMNodeData item in vrmNodeData) {
             string basePath = item.basePath;
-            string text = "";
+            string badgePath = "";
             // An entry with a null badge map matches on its base path alone and gives no default
             // pos or rot below.
             if (item.badgeMap != null) {
-                text = item.badgeMap[badgeType].path;
+                badgePath = item.badgeMap[badgeType].path;
             }
             // Tries the badge bone first and falls back to the base node, so a rig lacking that
             // bone still gets the entry's offsets, applied relative to the chest node instead.
-            transform2 = transform.Find(basePath + text);
-            if (transform2 == null) {
-                transform2 = transform.Find(basePath);
+            holderParent = modelRoot.Find(basePath + badgePath);
+            if (holderParent == null) {
+                holderParent = modelRoot.Find(basePath);
             }
-            if (transform2 != null) {
-                vRMNodeData = item;
+            if (holderParent != null) {
+                matchedNodeData = item;
                 break;
             }
         }
         // With no entry matching, the holder hangs off the model root and keeps whatever pos and
         // rot were saved, zero included.
-        if (transform2 == null) {
-            transform2 = transform;
+        if (holderParent == null) {
+            holderParent = modelRoot;
         }
         // A zero vector counts as "not saved", so a badge deliberately placed at the node origin
         // is overwritten by the table default on every load.
-        if (holderPos.Equals(Vector3.zero) && vRMNodeData.HasValue && vRMNodeData.Value.badgeMap != null) {
-            holderPos = vRMNodeData.Value.badgeMap[badgeType].pos;
+        if (holderPos.Equals(Vector3.zero) && matchedNodeData.HasValue && matchedNodeData.Value.badgeMap != null) {
+            holderPos = matchedNodeData.Value.badgeMap[badgeType].pos;
         }
-        if (holderRot.Equals(Vector3.zero) && vRMNodeData.HasValue && vRMNodeData.Value.badgeMap != null) {
-            holderRot = vRMNodeData.Value.badgeMap[badgeType].rot;
+        if (holderRot.Equals(Vector3.zero) && matchedNodeData.HasValue && matchedNodeData.Value.badgeMap != null) {
+            holderRot = matchedNodeData.Value.badgeMap[badgeType].rot;
         }
         // A saved scale of exactly 1 is treated as unset and replaced by 0.05, so a badge holder
         // can never be stored at unit scale for a VRM model; any other value, including 0, is
         // kept.
         holderScale = ((holderScale != 1f) ? holderScale : vrmDefaultHolderScale);
-        avatar.SetBadgeHolder(badgeType, CreateHolder(transform2, Enum.GetName(typeof(StreamOverlayBadgeType), badgeType) + "BadgeHolder", holderPos, holderRot, holderScale));
+        avatar.SetBadgeHolder(badgeType, CreateHolder(holderParent, Enum.GetName(typeof(StreamOverlayBadgeType), badgeType) + "BadgeHolder", holderPos, holderRot, holderScale));
     }
 
-    private static void SetNeckForVRM(AvatarInterface avatar, Transform transform)
+    private static void SetNeckForVRM(AvatarInterface avatar, Transform modelRoot)
     {
-        Transform transform2 = null;
+        Transform neck = null;
         foreach (string neckPath in neckPaths) {
-            transform2 = transform.Find(neckPath);
-            if (transform2 != null) {
+            neck = modelRoot.Find(neckPath);
+            if (neck != null) {
                 break;
             }
         }
         // Rigs whose neck matches none of the known paths get no head motion.
-        if (transform2 == null) {
+        if (neck == null) {
             return;
         }
         // The head holder is placed at the neck's world pose first and only then parented, so it
         // sits at zero local offset and inserting it doesn't move any child bone.
-        GameObject gameObject = new GameObject("HeadHolder");
-        gameObject.transform.position = transform2.position;
-        gameObject.transform.rotation = transform2.rotation;
+        GameObject headHolder = new GameObject("HeadHolder");
+        headHolder.transform.position = neck.position;
+        headHolder.transform.rotation = neck.rotation;
         // Children are copied to a list first because reparenting while enumerating the Transform
         // would change the collection being walked.
         List<Transform> children = new List<Transform>();
-        foreach (Transform item in transform2) {
+        foreach (Transform item in neck) {
             children.Add(item);
         }
         foreach (Transform item in children) {
-            item.SetParent(gameObject.transform);
+            item.SetParent(headHolder.transform);
         }
-        gameObject.transform.SetParent(transform2);
+        headHolder.transform.SetParent(neck);
         // Neck motion for VRM rigs is fixed at signs -1, -1 without XZ flip and is never read from
         // saved data.
-        AddNeck(avatar, new StreamOverlayAvatarModelData.AvatarNeckData(-1f, -1f, flipXZ: false), gameObject.transform);
+        AddNeck(avatar, new StreamOverlayAvatarModelData.AvatarNeckData(-1f, -1f, flipXZ: false), headHolder.transform);
     }
 
     private static void AddNeck(AvatarInterface avatar, StreamOverlayAvatarModelData.AvatarNeckData neckData, Transform node)
@@ -313,56 +312,56 @@ public static class StreamOverlayAvatarOrganizer
 
     public static void GetAvatarModelData(AvatarInterface avatar, StreamOverlayAvatarModelData avatarModelData, string modelType)
     {
-        Transform child = avatar.transform.GetChild(0);
+        Transform modelRoot = avatar.transform.GetChild(0);
         if (avatarModelData.nodes != null) {
             avatarModelData.nodes.Clear();
         }
         // Extra node hierarchy is captured only for "obj" models; other types keep just the
         // top-level settings, with nodes left cleared.
         if ("obj".Equals(modelType)) {
-            IterateNodes(avatar, avatarModelData, child, "");
+            IterateNodes(avatar, avatarModelData, modelRoot, "");
         }
-        AvatarNeck component = child.gameObject.GetComponent<AvatarNeck>();
-        if (component != null) {
-            avatarModelData.neckData = new StreamOverlayAvatarModelData.AvatarNeckData(component.GetSignRotX(), component.GetSignRotY(), component.GetFlipXZ());
+        AvatarNeck neck = modelRoot.gameObject.GetComponent<AvatarNeck>();
+        if (neck != null) {
+            avatarModelData.neckData = new StreamOverlayAvatarModelData.AvatarNeckData(neck.GetSignRotX(), neck.GetSignRotY(), neck.GetFlipXZ());
             avatarModelData.hasNeck = true;
         }
-        AvatarTail component2 = child.gameObject.GetComponent<AvatarTail>();
-        if (component2 != null) {
-            avatarModelData.swingData = new StreamOverlayAvatarModelData.AvatarTranslationData(component2.GetAngleMaxX(), component2.GetAngleMaxY(), component2.GetSpeedX(), component2.GetSpeedY());
+        AvatarTail tail = modelRoot.gameObject.GetComponent<AvatarTail>();
+        if (tail != null) {
+            avatarModelData.swingData = new StreamOverlayAvatarModelData.AvatarTranslationData(tail.GetAngleMaxX(), tail.GetAngleMaxY(), tail.GetSpeedX(), tail.GetSpeedY());
             avatarModelData.isSwinging = true;
         }
-        AvatarFloat component3 = child.gameObject.GetComponent<AvatarFloat>();
-        if (component3 != null) {
-            avatarModelData.floatData = new StreamOverlayAvatarModelData.AvatarTranslationData(component3.GetTranslationMaxX(), component3.GetTranslationMaxY(), component3.GetSpeedX(), component3.GetSpeedY());
+        AvatarFloat floating = modelRoot.gameObject.GetComponent<AvatarFloat>();
+        if (floating != null) {
+            avatarModelData.floatData = new StreamOverlayAvatarModelData.AvatarTranslationData(floating.GetTranslationMaxX(), floating.GetTranslationMaxY(), floating.GetSpeedX(), floating.GetSpeedY());
             avatarModelData.isFloating = true;
         }
-        avatarModelData.pos = child.localPosition;
-        avatarModelData.rot = child.localEulerAngles;
+        avatarModelData.pos = modelRoot.localPosition;
+        avatarModelData.rot = modelRoot.localEulerAngles;
         // Inverse of the 1.25 factor applied on load; only the x axis is read, so scaling is
         // assumed to be uniform.
         avatar.defaultScale = avatar.transform.localScale.x / 1.25f;
         avatarModelData.scale = avatar.defaultScale;
-        if ((bool)avatar.GetNameHolder()) {
+        if (avatar.GetNameHolder()) {
             avatarModelData.namePos = avatar.GetNameHolder().localPosition;
         }
-        if ((bool)avatar.GetSpeachBubbleHolder()) {
+        if (avatar.GetSpeachBubbleHolder()) {
             avatarModelData.speachPos = avatar.GetSpeachBubbleHolder().localPosition;
         }
         Transform followerBadgeHolder = avatar.GetFollowerBadgeHolder();
-        if ((bool)followerBadgeHolder) {
+        if (followerBadgeHolder) {
             avatarModelData.followerBadgePos = followerBadgeHolder.localPosition;
             avatarModelData.followerBadgeRot = followerBadgeHolder.localEulerAngles;
             avatarModelData.followerBadgeScale = followerBadgeHolder.localScale.x;
         }
         Transform subscriberBadgeHolder = avatar.GetSubscriberBadgeHolder();
-        if ((bool)subscriberBadgeHolder) {
+        if (subscriberBadgeHolder) {
             avatarModelData.subscriberBadgePos = subscriberBadgeHolder.localPosition;
             avatarModelData.subscriberBadgeRot = subscriberBadgeHolder.localEulerAngles;
             avatarModelData.subscriberBadgeScale = subscriberBadgeHolder.localScale.x;
         }
         Transform bitBadgeHolder = avatar.GetBitBadgeHolder();
-        if ((bool)bitBadgeHolder) {
+        if (bitBadgeHolder) {
             avatarModelData.bitBadgePos = bitBadgeHolder.localPosition;
             avatarModelData.bitBadgeRot = bitBadgeHolder.localEulerAngles;
             avatarModelData.bitBadgeScale = bitBadgeHolder.localScale.x;
@@ -370,18 +369,17 @@ public static class StreamOverlayAvatarOrganizer
         // Unlike the other holders this is not null-checked, so an avatar must already have a
         // spawn holder before it is saved.
         avatarModelData.pooPos = avatar.GetPooSpawnHolder().localPosition;
-        BoxCollider component4 = avatar.GetComponent<BoxCollider>();
-        if (component4 != null) {
+        BoxCollider boxCollider = avatar.GetComponent<BoxCollider>();
+        if (boxCollider != null) {
             avatarModelData.useBoxCol = true;
-            avatarModelData.boxColPos = component4.center;
-            avatarModelData.boxColSize = component4.size;
+            avatarModelData.boxColPos = boxCollider.center;
+            avatarModelData.boxColSize = boxCollider.size;
         }
         avatarModelData.zipURL = avatar.zipURL;
     }
 
-    private static void IterateNodes(AvatarInterface avatar, StreamOverlayAvatarModelData avatarModelData, Transform transform, string _hierarchyPath)
+    private static void IterateNodes(AvatarInterface avatar, StreamOverlayAvatarModelData avatarModelData, Transform transform, string hierarchyPath)
     {
-        string text = _hierarchyPath;
         foreach (Transform item in transform) {
             // Only nodes with children are stored, and badge and speech holders are skipped so
             // that loading doesn't produce duplicates of the holders it creates anyway.
@@ -389,65 +387,65 @@ public static class StreamOverlayAvatarOrganizer
                 continue;
             }
             StreamOverlayAvatarModelData.NodeData nodeData = new StreamOverlayAvatarModelData.NodeData(item.name, item.localPosition);
-            if (!"".Equals(text)) {
-                nodeData.parent = text;
+            if (!"".Equals(hierarchyPath)) {
+                nodeData.parent = hierarchyPath;
             }
-            foreach (Transform item2 in item) {
-                nodeData.childNames.Add(item2.name);
+            foreach (Transform grandChild in item) {
+                nodeData.childNames.Add(grandChild.name);
             }
             if (avatarModelData.nodes == null) {
                 avatarModelData.nodes = new List<StreamOverlayAvatarModelData.NodeData>();
             }
             avatarModelData.nodes.Add(nodeData);
-            AvatarNeck component = item.gameObject.GetComponent<AvatarNeck>();
-            if (component != null) {
-                nodeData.neckData = new StreamOverlayAvatarModelData.AvatarNeckData(component.GetSignRotX(), component.GetSignRotY(), component.GetFlipXZ());
+            AvatarNeck neck = item.gameObject.GetComponent<AvatarNeck>();
+            if (neck != null) {
+                nodeData.neckData = new StreamOverlayAvatarModelData.AvatarNeckData(neck.GetSignRotX(), neck.GetSignRotY(), neck.GetFlipXZ());
                 nodeData.hasNeck = true;
             }
-            AvatarTail component2 = item.gameObject.GetComponent<AvatarTail>();
-            if (component2 != null) {
-                nodeData.swingData = new StreamOverlayAvatarModelData.AvatarTranslationData(component2.GetAngleMaxX(), component2.GetAngleMaxY(), component2.GetSpeedX(), component2.GetSpeedY());
+            AvatarTail tail = item.gameObject.GetComponent<AvatarTail>();
+            if (tail != null) {
+                nodeData.swingData = new StreamOverlayAvatarModelData.AvatarTranslationData(tail.GetAngleMaxX(), tail.GetAngleMaxY(), tail.GetSpeedX(), tail.GetSpeedY());
                 nodeData.isSwinging = true;
             }
-            AvatarEar component3 = item.gameObject.GetComponent<AvatarEar>();
-            if (component3 != null) {
-                nodeData.earData = new StreamOverlayAvatarModelData.AvatarEarData(component3.GetWobbleDir());
+            AvatarEar ear = item.gameObject.GetComponent<AvatarEar>();
+            if (ear != null) {
+                nodeData.earData = new StreamOverlayAvatarModelData.AvatarEarData(ear.GetWobbleDir());
                 nodeData.hasEar = true;
             }
             // Builds the slash-separated path that Transform.Find resolves on load, e.g. "Body"
             // then "Body/Arm".
-            IterateNodes(avatar, avatarModelData, item, ("".Equals(text) ? "" : (text + "/")) + item.name);
+            IterateNodes(avatar, avatarModelData, item, ("".Equals(hierarchyPath) ? "" : (hierarchyPath + "/")) + item.name);
         }
     }
 
-    private static Transform CreateHolder(Transform transform, string name)
+    private static Transform CreateHolder(Transform parent, string name)
     {
-        Transform transform2 = new GameObject(name).transform;
-        transform2.SetParent(transform);
-        transform2.localPosition = Vector3.zero;
-        transform2.localEulerAngles = Vector3.zero;
-        return transform2;
+        Transform holder = new GameObject(name).transform;
+        holder.SetParent(parent);
+        holder.localPosition = Vector3.zero;
+        holder.localEulerAngles = Vector3.zero;
+        return holder;
     }
 
-    private static Transform CreateHolder(Transform transform, string name, Vector3 position)
+    private static Transform CreateHolder(Transform parent, string name, Vector3 position)
     {
-        Transform transform2 = CreateHolder(transform, name);
-        transform2.localPosition = position;
-        return transform2;
+        Transform holder = CreateHolder(parent, name);
+        holder.localPosition = position;
+        return holder;
     }
 
-    private static Transform CreateHolder(Transform transform, string name, Vector3 position, Vector3 eulerAngles)
+    private static Transform CreateHolder(Transform parent, string name, Vector3 position, Vector3 eulerAngles)
     {
-        Transform transform2 = CreateHolder(transform, name, position);
-        transform2.localEulerAngles = eulerAngles;
-        return transform2;
+        Transform holder = CreateHolder(parent, name, position);
+        holder.localEulerAngles = eulerAngles;
+        return holder;
     }
 
-    private static Transform CreateHolder(Transform transform, string name, Vector3 position, Vector3 eulerAngles, float scale)
+    private static Transform CreateHolder(Transform parent, string name, Vector3 position, Vector3 eulerAngles, float scale)
     {
-        Transform transform2 = CreateHolder(transform, name, position, eulerAngles);
-        transform2.localScale = Vector3.one * scale;
-        return transform2;
+        Transform holder = CreateHolder(parent, name, position, eulerAngles);
+        holder.localScale = Vector3.one * scale;
+        return holder;
     }
 
     private struct VRMNodeData
