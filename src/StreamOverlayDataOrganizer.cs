@@ -45,21 +45,21 @@ public class StreamOverlayDataOrganizer
 
     public static string GetAvatarModelBasePath()
     {
-        string text = Application.persistentDataPath + Path.DirectorySeparatorChar + avatarModelsDataPath;
-        if (!Directory.Exists(text)) {
-            Directory.CreateDirectory(text);
+        string basePath = Application.persistentDataPath + Path.DirectorySeparatorChar + avatarModelsDataPath;
+        if (!Directory.Exists(basePath)) {
+            Directory.CreateDirectory(basePath);
         }
-        return text;
+        return basePath;
     }
 
     private static string GetAvatarModelDataPath(string avatarModelName, string modelType)
     {
         // Files are kept as avatar-models/<modelType>/<name>/<name>.json under persistent data,
         // with directories created on demand, so even a load creates an empty folder.
-        string text = GetAvatarModelBasePath() + Path.DirectorySeparatorChar + modelType + Path.DirectorySeparatorChar + avatarModelName;
-        if (!Directory.Exists(text)) {
-            Directory.CreateDirectory(text);
+        string folderPath = GetAvatarModelBasePath() + Path.DirectorySeparatorChar + modelType + Path.DirectorySeparatorChar + avatarModelName;
+        if (!Directory.Exists(folderPath)) {
+            Directory.CreateDirectory(folderPath);
         }
-        return text + Path.DirectorySeparatorChar + avatarModelName + ".json";
+        return folderPath + Path.DirectorySeparatorChar + avatarModelName + ".json";
     }
 }
