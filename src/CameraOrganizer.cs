@@ -23,7 +23,7 @@ public class CameraOrganizer : MonoBehaviour
     {
         int width = Screen.width;
         int height = Screen.height;
-        float screenRatio = (float)width / (float)height;
+        float screenRatio = (float)width / height;
         float targetRatio = targetAspect.x / targetAspect.y;
 
         if (useBoxing)

@@ -121,19 +121,17 @@ public class NetworkPlayerInput : MonoBehaviour
             }
         }
 
-        Transform avatarTransform = this.transform;
-
         if (Input.GetKey(KeyCode.LeftArrow) || Input.GetKey(KeyCode.A) || swipeLeft)
         {
             if(!RaycastHitHorizontal(Vector3.left))
             {
                 viewerRigidbody.velocity -= Vector3.right * speed * Time.deltaTime * (isGrounded ? 1f : 0.8f);
-                avatarTransform.localEulerAngles += Vector3.up * rotationSpeed * Time.deltaTime;
+                transform.localEulerAngles += Vector3.up * rotationSpeed * Time.deltaTime;
                 // Yaw from 0 up to rotationMax means facing left; the range 180..360 means facing
                 // right, so every turn is clamped inside these two bands.
-                if(avatarTransform.localEulerAngles.y > rotationMax && avatarTransform.localEulerAngles.y < 180)
+                if(transform.localEulerAngles.y > rotationMax && transform.localEulerAngles.y < 180)
                 {
-                    avatarTransform.localEulerAngles = new Vector3(avatarTransform.localEulerAngles.x, rotationMax, avatarTransform.localEulerAngles.z);
+                    transform.localEulerAngles = new Vector3(transform.localEulerAngles.x, rotationMax, transform.localEulerAngles.z);
                 }
                 
                 pushedLeft = true;
@@ -145,15 +143,15 @@ public class NetworkPlayerInput : MonoBehaviour
             if(!RaycastHitHorizontal(Vector3.right))
             {
                 viewerRigidbody.velocity += Vector3.right * speed * Time.deltaTime * (isGrounded ? 1f : 0.8f);
-                avatarTransform.localEulerAngles -= Vector3.up * rotationSpeed * Time.deltaTime;
+                transform.localEulerAngles -= Vector3.up * rotationSpeed * Time.deltaTime;
                 // Guards the wrap below zero so the 180..360 band check still holds; e.g. -5
                 // becomes 355.
-                if(avatarTransform.localEulerAngles.y < 0){
-                    avatarTransform.localEulerAngles += Vector3.up * 360;
+                if(transform.localEulerAngles.y < 0){
+                    transform.localEulerAngles += Vector3.up * 360;
                 }
-                if(avatarTransform.localEulerAngles.y > 180 && avatarTransform.localEulerAngles.y < 360-rotationMax)
+                if(transform.localEulerAngles.y > 180 && transform.localEulerAngles.y < 360-rotationMax)
                 {
-                    avatarTransform.localEulerAngles = new Vector3(avatarTransform.localEulerAngles.x, 360-rotationMax, avatarTransform.localEulerAngles.z);
+                    transform.localEulerAngles = new Vector3(transform.localEulerAngles.x, 360-rotationMax, transform.localEulerAngles.z);
                 }
 
                 pushedRight = true;
@@ -164,21 +162,21 @@ public class NetworkPlayerInput : MonoBehaviour
         // to 0 if it overshoots.
         if(!pushedLeft && !pushedRight)
         {
-            if(avatarTransform.localEulerAngles.y > 0 && avatarTransform.localEulerAngles.y < 180)
+            if(transform.localEulerAngles.y > 0 && transform.localEulerAngles.y < 180)
             {
-                avatarTransform.localEulerAngles -= Vector3.up * rotationSpeed * Time.deltaTime * (isGrounded ? 1f : 0.2f);
-                if(avatarTransform.localEulerAngles.y > 180)
+                transform.localEulerAngles -= Vector3.up * rotationSpeed * Time.deltaTime * (isGrounded ? 1f : 0.2f);
+                if(transform.localEulerAngles.y > 180)
                 {
-                    avatarTransform.localEulerAngles = new Vector3(avatarTransform.localEulerAngles.x, 0, avatarTransform.localEulerAngles.z);
+                    transform.localEulerAngles = new Vector3(transform.localEulerAngles.x, 0, transform.localEulerAngles.z);
                 }
             }
 
-            if(avatarTransform.localEulerAngles.y > 180)
+            if(transform.localEulerAngles.y > 180)
             {
-                avatarTransform.localEulerAngles += Vector3.up * rotationSpeed * Time.deltaTime * (isGrounded ? 1f : 0.2f);
-                if(avatarTransform.localEulerAngles.y > 360)
+                transform.localEulerAngles += Vector3.up * rotationSpeed * Time.deltaTime * (isGrounded ? 1f : 0.2f);
+                if(transform.localEulerAngles.y > 360)
                 {
-                    avatarTransform.localEulerAngles = new Vector3(avatarTransform.localEulerAngles.x, 0, avatarTransform.localEulerAngles.z);
+                    transform.localEulerAngles = new Vector3(transform.localEulerAngles.x, 0, transform.localEulerAngles.z);
                 }
             }
         }

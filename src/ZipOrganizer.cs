@@ -69,15 +69,14 @@ public class ZipOrganizer : MonoBehaviour
                         // extract it, our entries are buffers, so 4kb
                         byte[] buffer = new byte[4096];
                         Stream zipStream = zipFile.GetInputStream(entry);
-                        string targetFullFileName = entryTargetPath;
                         // Archives need not list the folders of their entries.
-                        Directory.CreateDirectory(Path.GetDirectoryName(targetFullFileName));
-                        using (FileStream targetFileStream = File.Create(targetFullFileName))
+                        Directory.CreateDirectory(Path.GetDirectoryName(entryTargetPath));
+                        using (FileStream targetFileStream = File.Create(entryTargetPath))
                         {
                             StreamUtils.Copy(zipStream,
                                 targetFileStream,
                                 buffer);
-                            Debug.Log("Unpacked zip file entry to: " + targetFullFileName);
+                            Debug.Log("Unpacked zip file entry to: " + entryTargetPath);
                         }
                         numFilesUnpacked++;
                     }
