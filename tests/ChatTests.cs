@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-public class ChatJobs : SceneFixture
+public class ChatTests : SceneFixture
 {
     string OpenCode()
     {

@@ -10,7 +10,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-public class LocalJobs : SceneFixture
+public class LocalTests : SceneFixture
 {
     static string Models => StreamOverlayDataOrganizer.GetAvatarModelBasePath();
 

@@ -12,7 +12,7 @@ using ModelRoot = SharpGLTF.Schema2.ModelRoot;
 using Node = SharpGLTF.Schema2.Node;
 using Scene = SharpGLTF.Schema2.Scene;
 
-public class PlayerJobs : SceneFixture
+public class PlayerTests : SceneFixture
 {
     const string Triangle = "o Body\nv 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n";
 
